@@ -65,6 +65,10 @@ namespace Tests
             return (AudioSource)typeof(AudioMan).GetField(field, BindingFlags.Instance | BindingFlags.NonPublic).GetValue(World.Audio);
         }
 
+        internal static AudioSource Source(string name) { return System.Linq.Enumerable.First(AudioSource.All, s => s.name == name); }
+
+        internal static AudioListener Listener { get { return World.Camera.GetComponent<AudioListener>(); } }
+
         internal static float Target { get { return (float)typeof(AudioMan).GetField("m_ambientVol", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(World.Audio); } }
 
         internal static int Count(string text, string part)
