@@ -94,8 +94,8 @@ namespace UnityEngine
         static void Gone(GameObject go)
         {
             foreach (Transform child in go.transform.m_children.ToArray()) Gone(child.gameObject);
-            foreach (Component c in go.m_components.ToArray()) Gone(c);
             go.transform.SetParent(null, true);
+            foreach (Component c in go.m_components.ToArray()) Gone(c);
             go.m_destroyed = true;
         }
 

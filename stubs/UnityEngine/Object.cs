@@ -34,10 +34,10 @@ namespace UnityEngine
         public GameObject(string name)
         {
             this.name = name;
-            AddComponent<Transform>();
+            transform = AddComponent<Transform>();
         }
 
-        public Transform transform { get { return (Transform)m_components[0]; } }
+        public Transform transform { get; }
 
         public T AddComponent<T>() where T : Component { return (T)AddComponent(typeof(T)); }
 
