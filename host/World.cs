@@ -212,7 +212,7 @@ namespace Host
             }
             AudioLowPassFilter lf = listener != null ? listener.GetComponent<AudioLowPassFilter>() : null;
             Console.WriteLine("listener low-pass: " + (lf != null ? lf.cutoffFrequency.ToString("0", CultureInfo.InvariantCulture) + " Hz" : "none"));
-            if (Engine.Drawn.Count == 0) Console.WriteLine("drawn: nothing");
+            if (Engine.Drawn.Count == 0) Console.WriteLine("drawn: nothing");  // in the last frame
             foreach (Engine.Drawing d in Engine.Drawn)
             {
                 var t = d.Texture as Texture2D;
