@@ -11,25 +11,23 @@ namespace UnityEngine
     public sealed class AudioClip : Object
     {
         float[] m_data;
+        int m_samples, m_channels, m_frequency;
 
-        public int samples { get; private set; }
-        public int channels { get; private set; }
-        public int frequency { get; private set; }
-        public float length { get { return frequency > 0 ? (float)samples / frequency : 0f; } }
+        public float length { get { return m_frequency > 0 ? (float)m_samples / m_frequency : 0f; } }
 
         public static AudioClip Create(string name, int lengthSamples, int channels, int frequency, bool stream)
         {
-            return new AudioClip { name = name, samples = lengthSamples, channels = channels, frequency = frequency, m_data = new float[lengthSamples * channels] };
+            return new AudioClip { name = name, m_samples = lengthSamples, m_channels = channels, m_frequency = frequency, m_data = new float[lengthSamples * channels] };
         }
 
         public bool SetData(float[] data, int offsetSamples)
         {
-            Array.Copy(data, 0, m_data, offsetSamples * channels, Math.Min(data.Length, m_data.Length - offsetSamples * channels));
+            Array.Copy(data, 0, m_data, offsetSamples * m_channels, Math.Min(data.Length, m_data.Length - offsetSamples * m_channels));
             return true;
         }
     }
 
-    public enum AudioRolloffMode { Logarithmic, Linear, Custom }
+    public enum AudioRolloffMode { Logarithmic, Linear }
 
     public sealed class AudioSource : Behaviour
     {
@@ -50,19 +48,18 @@ namespace UnityEngine
         public bool bypassListenerEffects { get; set; }
         public AudioMixerGroup outputAudioMixerGroup { get; set; }
         public bool isPlaying { get; private set; }
-        /// <summary>The playback position in seconds.</summary>
-        public float time { get; private set; }
+        float m_time;
 
-        public void Play() { time = 0f; isPlaying = clip != null; }
-        public void Stop() { isPlaying = false; time = 0f; }
+        public void Play() { m_time = 0f; isPlaying = clip != null; }
+        public void Stop() { isPlaying = false; m_time = 0f; }
 
         internal void Advance(float dt)
         {
             if (!isPlaying) return;
-            time += dt * pitch;
-            if (time >= clip.length)
+            m_time += dt * pitch;
+            if (m_time >= clip.length)
             {
-                if (loop) time -= clip.length; else Stop();
+                if (loop) m_time -= clip.length; else Stop();
             }
         }
 

@@ -3,8 +3,8 @@
 // colour it was tinted with, in Engine.Drawn.
 namespace UnityEngine
 {
-    public enum EventType { Repaint, Layout }
-    public enum ScaleMode { StretchToFill, ScaleAndCrop, ScaleToFit }
+    public enum EventType { Repaint }
+    public enum ScaleMode { StretchToFill }
     public enum TextureFormat { RGBA32 }
     public enum TextureWrapMode { Repeat, Clamp }
 

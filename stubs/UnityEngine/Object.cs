@@ -24,7 +24,6 @@ namespace UnityEngine
         public static bool operator !=(Object a, Object b) { return !(a == b); }
         public override bool Equals(object other) { return other is Object o ? this == o : other == null && Gone(this); }
         public override int GetHashCode() { return m_id; }
-        public override string ToString() { return name; }
     }
 
     public sealed class GameObject : Object
