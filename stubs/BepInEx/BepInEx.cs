@@ -105,7 +105,7 @@ namespace BepInEx.Configuration
             var entry = new ConfigEntry<T>(this, section, key, defaultValue, description);
             if (m_stored.TryGetValue(section + "." + key, out string text))
             {
-                try { entry.SetQuietly((T)Convert.ChangeType(text, typeof(T), CultureInfo.InvariantCulture)); }
+                try { entry.SetQuietly(ConfigEntry<T>.Parse(text)); }
                 catch (FormatException) { }
             }
             m_entries.Add(entry);
@@ -116,11 +116,6 @@ namespace BepInEx.Configuration
         public ConfigEntryBase this[string section, string key] { get { return m_entries.First(e => e.Section == section && e.Key == key); } }
 
         internal void Save()
-        {
-            lock (m_entries) Write();
-        }
-
-        void Write()
         {
             var lines = new List<string>();
             foreach (IGrouping<string, ConfigEntryBase> g in m_entries.GroupBy(e => e.Section))
@@ -135,7 +130,7 @@ namespace BepInEx.Configuration
                 }
             }
             Directory.CreateDirectory(Path.GetDirectoryName(m_path));
-            File.WriteAllLines(m_path, lines);
+            lock (m_entries) File.WriteAllLines(m_path, lines);
         }
 
         static string Text(object v) { return v is bool b ? (b ? "true" : "false") : Convert.ToString(v, CultureInfo.InvariantCulture); }
@@ -176,7 +171,8 @@ namespace BepInEx.Configuration
         }
 
         internal void SetQuietly(T value) { m_value = value; }
-        public override void SetSerializedValue(string value) { Value = (T)Convert.ChangeType(value, typeof(T), CultureInfo.InvariantCulture); }
+        public override void SetSerializedValue(string value) { Value = Parse(value); }
+        internal static T Parse(string text) { return (T)Convert.ChangeType(text, typeof(T), CultureInfo.InvariantCulture); }
         internal override object BoxedValue { get { return m_value; } }
     }
 }
