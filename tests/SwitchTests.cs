@@ -151,7 +151,8 @@ namespace Tests
         [Fact]
         public void TheOlderBeowulfVisualsIsWarnedAbout()
         {
-            Game.Run(() => Assert.Contains("an older Beowulf Visuals with the same sound effects is loaded too", Game.Log));
+            // Start runs before the first frame's Update, so one frame is run first.
+            Game.Run(() => { Game.Do("wait 0.1"); Assert.Contains("an older Beowulf Visuals with the same sound effects is loaded too", Game.Log); });
         }
 
         [Fact]
