@@ -547,6 +547,7 @@ namespace DorroZo
 
                 // Ignore the Tweaks list so the config list decides.
                 Exclusion.TestIgnoreTweaks = true;
+                Exclusion.CfgExclude.Value = (string)Exclusion.CfgExclude.DefaultValue;
                 long[] banned = { FirstExcludedId, SecondExcludedId };
                 for (int bi = 0; bi < banned.Length; bi++)
                 {
