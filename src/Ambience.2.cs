@@ -58,8 +58,8 @@ namespace DorroZo
             if (m_src == null)
             {
                 m_src = Fx.NewSource("RoofRain", true, 0f);
-                var ll = m_src.gameObject.AddComponent<AudioLowPassFilter>();
-                ll.cutoffFrequency = Cutoff;
+                var lowPass = m_src.gameObject.AddComponent<AudioLowPassFilter>();
+                lowPass.cutoffFrequency = Cutoff;
             }
             // Set only while still unset and only once the ambient source is known, so the roof
             // rain shares the ambient loop's mixer group.
@@ -246,20 +246,20 @@ namespace DorroZo
                 m_src.minDistance = 5f;
                 m_src.maxDistance = 300f;
                 m_src.spread = Near;
-                var pcash = m_src.gameObject.AddComponent<AudioLowPassFilter>();
-                pcash.cutoffFrequency = Cutoff;
+                var lowPass = m_src.gameObject.AddComponent<AudioLowPassFilter>();
+                lowPass.cutoffFrequency = Cutoff;
             }
 
             // A random point Near to Far metres from the camera, up to 10 m above it.
-            float hosearg = UnityEngine.Random.Range(0f, Mathf.PI * 2f);
+            float angle = UnityEngine.Random.Range(0f, Mathf.PI * 2f);
             float hRadius = UnityEngine.Random.Range(Near, Far);
             float vOffset = UnityEngine.Random.Range(0f, 10f);
             // Keeps the straight-line distance at hRadius: with hRadius 60 and vOffset 10 the
             // horizontal run is sqrt(3600 - 100), about 59.2 m, still 60 m in all.
-            float through = Mathf.Sqrt(hRadius * hRadius - vOffset * vOffset);
+            float horizontal = Mathf.Sqrt(hRadius * hRadius - vOffset * vOffset);
             Vector3 cam = gc.transform.position;
-            Vector3 rel = cam + new Vector3(Mathf.Cos(hosearg) * through, vOffset, Mathf.Sin(hosearg) * through);
-            m_src.transform.position = rel;
+            Vector3 pos = cam + new Vector3(Mathf.Cos(angle) * horizontal, vOffset, Mathf.Sin(angle) * horizontal);
+            m_src.transform.position = pos;
             // Stays null until ZNetScene exists and a probe prefab has a mixer group.
             if (m_src.outputAudioMixerGroup == null) m_src.outputAudioMixerGroup = Fx.SfxGroup();
             m_src.clip = clip;
@@ -267,7 +267,7 @@ namespace DorroZo
             m_src.volume = UnityEngine.Random.Range(0.25f, 0.4f);
             m_src.Play();
             Plays++;
-            LastDistance = Vector3.Distance(cam, rel);
+            LastDistance = Vector3.Distance(cam, pos);
             Note = $"{name} ('{clip.name}') {LastDistance.ToString("0", CultureInfo.InvariantCulture)} m away, {Cond.Biome}";
         }
 

@@ -72,12 +72,12 @@ namespace DorroZo
             Muffle(k);
 
             // the heartbeat: faster and firmer as it gets worse
-            float now2 = Time.unscaledTime;
-            if (now2 < m_nextBeat) return;
+            float unscaledNow = Time.unscaledTime;
+            if (unscaledNow < m_nextBeat) return;
 
             // The interval comes from beats per minute: 68 bpm at the line (about 0.88 s) and 112
             // bpm at danger 1 (about 0.54 s). The 0.5 s clip still fits inside the shortest gap.
-            m_nextBeat = now2 + (60f / Mathf.Lerp(68f, 112f, danger));
+            m_nextBeat = unscaledNow + (60f / Mathf.Lerp(68f, 112f, danger));
 
             if (m_thump == null) m_thump = MakeThump();
             if (m_src == null)
