@@ -127,7 +127,7 @@ namespace DorroZo
 
         AudioSource m_src;
 
-        bool m_now;
+        bool m_forceNow;
 
         /// <summary>Distant sounds started so far (for the debug window).</summary>
         internal int Plays;
@@ -149,7 +149,7 @@ namespace DorroZo
         internal DistantNightSounds() : base("DistantNightSounds", "At night outdoors: now and then a far-off howl, roar or groan (sound only).") { }
 
         /// <summary>Skip the wait so the next tick tries to play a sound at once (self-test only).</summary>
-        internal void ForceNowForTest() { m_now = true; }
+        internal void ForceNowForTest() { m_forceNow = true; }
 
         internal bool HasSource => m_src != null;
 
@@ -202,8 +202,8 @@ namespace DorroZo
                     m_src.transform.position = gc.transform.position + toSrc.normalized * Far;
             }
 
-            bool immediate = m_now;
-            m_now = false;
+            bool immediate = m_forceNow;
+            m_forceNow = false;
             if (!Want)
             {
                 // The reason is written only for a forced try, so the debug window explains why it

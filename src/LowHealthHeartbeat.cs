@@ -22,7 +22,7 @@ namespace DorroZo
         private const float BeatVolume = 0.60f;
 
         private AudioLowPassFilter m_muffle;
-        private AudioListener m_muffleOn;
+        private AudioListener m_muffleListener;
         private const float MuffleCutoff = 2600f;
 
         private Texture2D m_tex;
@@ -149,7 +149,7 @@ namespace DorroZo
 
             // The filter is rebuilt when the active listener changes, such as on a camera switch,
             // so it always follows the listener the game is using now.
-            if (m_muffle == null || m_muffleOn != l)
+            if (m_muffle == null || m_muffleListener != l)
             {
                 RemoveMuffle();
 
@@ -165,7 +165,7 @@ namespace DorroZo
                 }
 
                 m_muffle = l.gameObject.AddComponent<AudioLowPassFilter>();
-                m_muffleOn = l;
+                m_muffleListener = l;
                 MuffleNote = "on " + l.gameObject.name;
             }
 
@@ -177,7 +177,7 @@ namespace DorroZo
         {
             if (m_muffle != null) Object.Destroy(m_muffle);
             m_muffle = null;
-            m_muffleOn = null;
+            m_muffleListener = null;
         }
 
         internal override void OnGUI()
