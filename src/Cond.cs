@@ -90,8 +90,8 @@ namespace DorroZo
         }
 
         static bool s_tried;
-        static System.Reflection.PropertyInfo s_current;
-        static System.Reflection.FieldInfo s_exclude, s_lookOnly, s_enabled;
+        static PropertyInfo s_current;
+        static FieldInfo s_exclude, s_lookOnly, s_enabled;
 
         static void Lookup()
         {
@@ -101,17 +101,17 @@ namespace DorroZo
             try
             {
                 Type b = null;
-                foreach (System.Reflection.Assembly a in AppDomain.CurrentDomain.GetAssemblies())
+                foreach (Assembly a in AppDomain.CurrentDomain.GetAssemblies())
                 { b = a.GetType("ZalneNexBalance.Balance", false); if (b != null) break; }
                 if (b == null)
                 {
                     TweaksHow = "ZalneNexTweaks not loaded";
                     return;
                 }
-                s_current = b.GetProperty("Current", System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.Static | System.Reflection.BindingFlags.FlattenHierarchy);
+                s_current = b.GetProperty("Current", BindingFlags.Public | BindingFlags.Static | BindingFlags.FlattenHierarchy);
                 s_exclude = IdSet(b, "ImmersionExcludePlayers");
                 s_lookOnly = IdSet(b, "SeasonsLookOnlyPlayers");
-                s_enabled = b.GetField("ImmersionEnabled", System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.FlattenHierarchy);
+                s_enabled = b.GetField("ImmersionEnabled", BindingFlags.Public | BindingFlags.Instance | BindingFlags.FlattenHierarchy);
                 // A non-bool field is ignored rather than risking an invalid cast on every read.
                 if (s_enabled != null && s_enabled.FieldType != typeof(bool)) s_enabled = null;
                 // Without a readable Current or at least one id set, the tweaks path is disabled
@@ -131,9 +131,9 @@ namespace DorroZo
         }
 
         // A real HashSet<long> instance field, readable directly. Any other shape gives null.
-        static System.Reflection.FieldInfo IdSet(Type b, string name)
+        static FieldInfo IdSet(Type b, string name)
         {
-            System.Reflection.FieldInfo f = b.GetField(name, System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.FlattenHierarchy);
+            FieldInfo f = b.GetField(name, BindingFlags.Public | BindingFlags.Instance | BindingFlags.FlattenHierarchy);
             return (f != null && f.FieldType == typeof(System.Collections.Generic.HashSet<long>)) ? f : null;
         }
 

@@ -116,12 +116,12 @@ namespace DorroZo
         /// <summary>
         /// Prefix, not postfix, so the effects stop while the local player object still exists.
         /// </summary>
-        private static void Prefix(global::Player __instance)
+        private static void Prefix(Player __instance)
         {
             try
             {
                 // Only the local player's removal stops the sounds; other players leaving do not.
-                if (__instance != null && __instance == global::Player.m_localPlayer) Effects.StopAll();
+                if (__instance != null && __instance == Player.m_localPlayer) Effects.StopAll();
             }
             catch (Exception ex) { VLog.Once("Ambience: Player.OnDestroy", ex); }
         }

@@ -85,7 +85,7 @@ namespace DorroZo
             CfgAll = cfg.Bind("General", "Enabled", true,
                 "ZalneNex Ambience on this PC. false = every sound effect off at once.");
             foreach (Effect e in All) e.Bind(cfg);
-            DorroZo.Exclusion.Bind(cfg);
+            Exclusion.Bind(cfg);
 
             CfgAll.SettingChanged += delegate { SwitchChanged(null); };
             foreach (Effect e in All)
@@ -220,7 +220,7 @@ namespace DorroZo
             string why;
             // `why` is compared to the previous text, so the log line is written only when the
             // reason changes, not every 0.2s.
-            Allowed = DorroZo.Exclusion.LocalAllowed(p, out why);
+            Allowed = Exclusion.LocalAllowed(p, out why);
             if (why != AllowedWhy)
             {
                 AllowedWhy = why;
