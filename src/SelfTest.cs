@@ -89,7 +89,7 @@ namespace DorroZo
         private static IEnumerator Wrap()
         {
             float t0 = Time.realtimeSinceStartup;
-            Log("selftest start (ZalneNex Ambience 1.0.0, limit "
+            Log("selftest start (ZalneNex Ambience " + DorroZoPlugin.VERSION + ", limit "
                 + Limit.ToString("0", CultureInfo.InvariantCulture) + " s)");
             IEnumerator inner = Run();
             while (true)
